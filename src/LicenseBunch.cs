@@ -154,7 +154,7 @@ namespace Brimerel.Exactive.Licensing
                 // the sequence is enumerated twice.
                 if (set.Source != this.Source)
                     throw new ArgumentException("Source mismatch.", "set");
-                if (LicenseCheckResult.Invalid == set.TargetType)
+                if (LicenseTargetType.Invalid == set.TargetType)
                     hasInvalids = true;
                 if (set.TimeoutInternal < DateTime.Now)
                     hasTimeouts = true;
@@ -182,7 +182,7 @@ namespace Brimerel.Exactive.Licensing
             {
                 // An invalid or expired set is still stored, but marks the source for rewriting
                 // and reports false.
-                if (LicenseCheckResult.Invalid == set.TargetType ||
+                if (LicenseTargetType.Invalid == set.TargetType ||
                     set.TimeoutInternal < DateTime.Now)
                 {
                     this.Source.RequiresWriting = true;

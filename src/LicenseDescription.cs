@@ -39,9 +39,7 @@ namespace Brimerel.Exactive.Licensing
         #region Implementation of IEquatable<LicenseDescription>
         public override int GetHashCode()
         {
-            // The hash uses the maintainer as given while Equals ignores case, so two equal
-            // descriptions differing only in case may hash differently.
-            return this.Maintainer.GetHashCode() ^ this.Timeout.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(this.Maintainer) ^ this.Timeout.GetHashCode();
         }
 
         public override bool Equals(

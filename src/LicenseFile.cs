@@ -256,7 +256,7 @@ namespace Brimerel.Exactive.Licensing
                                 if (null != set)
                                 {
                                     newlicenses.Add(set);
-                                    if (LicenseCheckResult.Invalid == set.TargetType)
+                                    if (LicenseTargetType.Invalid == set.TargetType)
                                         invalids = true;
                                 }
                             }
@@ -323,7 +323,7 @@ namespace Brimerel.Exactive.Licensing
             // check for any invalids and fail if there are any
             foreach (var set in saveSets)
             {
-                if (LicenseCheckResult.Invalid == set.TargetType)
+                if (LicenseTargetType.Invalid == set.TargetType)
                 {
                     this.LastWriteError = "Some content of " + this.Filename + " is invalid which inhibits writing.";
                     return;

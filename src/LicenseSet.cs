@@ -561,11 +561,9 @@ namespace Brimerel.Exactive.Licensing
 			// Before expiry, the next check is due at the earlier of expiry and the source's own
 			// schedule. After expiry only the source's schedule counts.
 			if (nextTicks > nowTicks)
-				nextTicks = Math.Min(sourceTicks, nextTicks);
-			else
-				nextTicks = sourceTicks;
+				return new TimeSpan(Math.Min(sourceTicks, nextTicks - nowTicks));
 
-			return new TimeSpan(nextTicks - nowTicks);
+			return new TimeSpan(sourceTicks);
 		}
 
 		public LicenseCheckResult Check(DateTime now, string familyName, Version version, System.Reflection.Assembly caller, long? instrumentIdentification)
@@ -573,7 +571,7 @@ namespace Brimerel.Exactive.Licensing
 			if (Target == null)
 				return LicenseCheckResult.Invalid;
 
-			if (TargetType == LicenseTargetType.InvalidTarget)
+			if (TargetType == LicenseTargetType.Invalid)
 				return LicenseCheckResult.Invalid;
 
 			RegularTarget regular = Target as RegularTarget;
@@ -627,9 +625,9 @@ namespace Brimerel.Exactive.Licensing
 					if (assembly != null)
 						result2 = assembly.Check(version, familyName, caller);
 
-					// A target check result other than Invalid takes precedence. Otherwise the
+					// A target check result other than Valid takes precedence. Otherwise the
 					// source result (Valid, InToleranceTime or MediaContentChanged) is returned.
-					if (result2 != LicenseCheckResult.Invalid)
+					if (result2 != LicenseCheckResult.Valid)
 						return result2;
 
 					return result;

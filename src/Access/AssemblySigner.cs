@@ -45,9 +45,9 @@ namespace Brimerel.Exactive.Licensing.Access
 			// prepare the common part of the code
 			family = family ?? "";
 			version = version ?? "";
-			// The version is only appended when a family is also given. For example family "F" and
-			// version "2.1" give "F:2.1", while family "" and version "2.1" give "".
-			if (!String.IsNullOrEmpty(family) && !String.IsNullOrEmpty(version))
+			// The version is appended whenever one is given. For example family "F" and version
+			// "2.1" give "F:2.1", while family "" and version "2.1" give ":2.1".
+			if (!String.IsNullOrEmpty(version))
 			{
 				family += ":";
 				family += version;

@@ -562,8 +562,8 @@ namespace Brimerel.Exactive.Licensing.Source
 						// time is increasing unsteady and nobody knows the info -> just record when the removed mark changed
 						if (Removed != FileExists)
 						{
-							// A file that reappears triggers one more recheck, and Removed is
-							// returned so the caller reloads it.
+							// A file that reappears triggers one more recheck, and MediaContentChanged
+							// is returned so the caller reloads it.
 							Removed = FileExists;
 
 							// notify that something changed
@@ -572,7 +572,7 @@ namespace Brimerel.Exactive.Licensing.Source
 						}
 
 						// notify the higher level logic
-						return m_changed ? LicenseCheckResult.Removed : LicenseCheckResult.Valid;
+						return m_changed ? LicenseCheckResult.MediaContentChanged : LicenseCheckResult.Valid;
 					}
 				}
 				catch
