@@ -15,7 +15,7 @@ namespace Brimerel.Exactive.Licensing.Access
 		/// <summary>
 		/// the name of the signing key file in the application's folder
 		/// </summary>
-		public const string KeyFileName = "SigningKeys.txt";
+		private const string KeyFileName = "SigningKeys.txt";
 
 		/// <summary>
 		/// loads a signing key
