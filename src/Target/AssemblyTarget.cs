@@ -10,6 +10,7 @@ namespace Brimerel.Exactive.Licensing.Target
 		: LicenseTarget
 	{
 		private bool m_appDomainWatching;
+		private AssemblyLoadEventHandler m_loadHandler;
 		private int? m_hashcode;
 
 		/// <summary>
@@ -38,9 +39,17 @@ namespace Brimerel.Exactive.Licensing.Target
 
 				if (TargetAssembly == null)
 				{
-					// The flag is what lets Unlink detach the handler exactly once.
+					// The flag is what lets Unlink detach the handler exactly once. The handler holds
+					// the target only weakly, so an undisposed target is still finalized.
 					m_appDomainWatching = true;
-					AppDomain.CurrentDomain.AssemblyLoad += CurrentDomain_AssemblyLoad;
+					WeakReference<AssemblyTarget> weakTarget = new WeakReference<AssemblyTarget>(this);
+					m_loadHandler = (sender, args) =>
+					{
+						AssemblyTarget target;
+						if (weakTarget.TryGetTarget(out target))
+							target.CurrentDomain_AssemblyLoad(sender, args);
+					};
+					AppDomain.CurrentDomain.AssemblyLoad += m_loadHandler;
 				}
 			}
 			catch
@@ -115,7 +124,7 @@ namespace Brimerel.Exactive.Licensing.Target
 			{
 				m_hashcode =
 					((TargetNameInternal == null) ? 0 : TargetNameInternal.ToString().ToLowerInvariant().GetHashCode()) ^
-					Version.GetHashCode() ^
+					StringComparer.OrdinalIgnoreCase.GetHashCode(Version) ^
 					FamilyName.GetHashCode();
 			}
 			return m_hashcode.Value;
@@ -138,7 +147,7 @@ namespace Brimerel.Exactive.Licensing.Target
 			bool remove = m_appDomainWatching;
 			m_appDomainWatching = false;
 			if (remove)
-				AppDomain.CurrentDomain.AssemblyLoad -= CurrentDomain_AssemblyLoad;
+				AppDomain.CurrentDomain.AssemblyLoad -= m_loadHandler;
 		}
 
 		private bool EqualNames(Assembly asm)

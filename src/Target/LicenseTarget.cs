@@ -335,7 +335,7 @@ namespace Brimerel.Exactive.Licensing.Target
 				m_hashcode =
 					Tolerance.GetHashCode() ^
 					InstrumentIdentification.GetHashCode() ^
-					Version.GetHashCode() ^
+					StringComparer.OrdinalIgnoreCase.GetHashCode(Version) ^
 					FamilyName.GetHashCode();
 			return m_hashcode.Value;
 		}
