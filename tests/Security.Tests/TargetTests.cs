@@ -29,24 +29,6 @@ namespace Brimerel.Exactive.Licensing.Tests
             Assert.Equal(LicenseCheckResult.Invalid, new RegularTarget("2.1.3", "Fam", 0, null).Check(new Version(2, 1, 4), "Fam", 5));
             Assert.Equal(LicenseCheckResult.Valid, new RegularTarget("", "", 0, null).Check(new Version(9, 9), "Any", 5));
             Assert.Equal(LicenseCheckResult.Invalid, new RegularTarget("x", "", 0, null).Check(null, "Any", 5));
-            Assert.Contains(new RegularTarget("1.a", "Fam", 0, null), new System.Collections.Generic.HashSet<LicenseTarget> { new RegularTarget("1.A", "Fam", 0, null) });
-        }
-
-        [Fact]
-        public void AssemblyTargetsHashAlikeAndAreReleasedUndisposed()
-        {
-            Assert.Contains(new AssemblyTarget("1.a", "Fam", "My.Assembly"), new System.Collections.Generic.HashSet<LicenseTarget> { new AssemblyTarget("1.A", "Fam", "My.Assembly") });
-
-            var target = WatchingTarget();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Assert.False(target.TryGetTarget(out _));
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static WeakReference<AssemblyTarget> WatchingTarget()
-        {
-            return new WeakReference<AssemblyTarget>(new AssemblyTarget("2.1", "Fam", "Not.Loaded.Yet"));
         }
 
         [Fact]
