@@ -348,8 +348,6 @@ namespace Brimerel.Exactive.Licensing.Source
 
 			try
 			{
-				StringBuilder lpTargetPath = new StringBuilder(2048);
-				
 				DriveInfo[] allDrives = DriveInfo.GetDrives();
 
 				foreach (DriveInfo d in allDrives)
@@ -375,30 +373,29 @@ namespace Brimerel.Exactive.Licensing.Source
 								{
 									// Zero access rights are enough to query device properties
 									// without needing read rights.
-									uint amdn = 0;
-								    IntPtr hDevice = CreateFileW(@"\\.\" + d.Name[0] + ":", amdn, FileShareReadWrite, IntPtr.Zero, OpenExisting, FileAttributeNormal, IntPtr.Zero);
+								    IntPtr hDevice = CreateFileW(@"\\.\" + d.Name[0] + ":", 0, FileShareReadWrite, IntPtr.Zero, OpenExisting, FileAttributeNormal, IntPtr.Zero);
 									if ((hDevice != IntPtr.Zero) && (hDevice != new IntPtr(-1)))
 										try
 										{
 											const int IOCTL_STORAGE_GET_HOTPLUG_INFO = 0x002d0c14;
-											HotPlug alfred;
+											HotPlug hotplugInfo;
 											int returnedBytes;
-											alfred.Size = 0;
-											alfred.MediaRemovable = false;
-											alfred.MediaHotplug = false;
-											alfred.DeviceHotplug = false;
-											alfred.WriteCacheEnableOverride = false;
+											hotplugInfo.Size = 0;
+											hotplugInfo.MediaRemovable = false;
+											hotplugInfo.MediaHotplug = false;
+											hotplugInfo.DeviceHotplug = false;
+											hotplugInfo.WriteCacheEnableOverride = false;
 											returnedBytes = 0;
 
 											if (DeviceIoControl(hDevice, IOCTL_STORAGE_GET_HOTPLUG_INFO,
 													IntPtr.Zero, 0,
-													out alfred, 20, ref returnedBytes, IntPtr.Zero))
+													out hotplugInfo, 20, ref returnedBytes, IntPtr.Zero))
 											{
 												// At least 8 bytes must come back before the
 												// removable flag is trusted.
 												if ((returnedBytes >= 8)
-													&& (alfred.Size >= 8)
-													&& (alfred.MediaRemovable))
+													&& (hotplugInfo.Size >= 8)
+													&& (hotplugInfo.MediaRemovable))
 													return true;
 											}
 										}
