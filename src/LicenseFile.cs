@@ -132,10 +132,8 @@ namespace Brimerel.Exactive.Licensing
             }
 
             public bool Equals(
-                NormalizerKey obj)
+                NormalizerKey other)
             {
-                var other = obj;
-
                 if (null == other)
                     return false;
 
@@ -226,13 +224,13 @@ namespace Brimerel.Exactive.Licensing
             var dictWithMaxExpirationDates = this.Normalize(sets);
 
             // Dictionary keys remove duplicate sets when one set wins several keys.
-            var sortedSets = new Dictionary<LicenseSet, bool>(); // no better implementation, as we have no HashSet here...
-            foreach (var pair in dictWithMaxExpirationDates.Values)
-                sortedSets[pair.Original] = true;
+            var uniqueSets = new Dictionary<LicenseSet, bool>(); // no better implementation, as we have no HashSet here...
+            foreach (var value in dictWithMaxExpirationDates.Values)
+                uniqueSets[value.Original] = true;
 
             // A set that lost every key is dropped from the result; the result order follows the
             // dictionary, not the file.
-            return new List<LicenseSet>(sortedSets.Keys);
+            return new List<LicenseSet>(uniqueSets.Keys);
         }
 
         private void ReadFromFile()
