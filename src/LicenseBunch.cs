@@ -128,8 +128,7 @@ namespace Brimerel.Exactive.Licensing
                 return null;
             if (line.StartsWith("#"))
                 return null;
-            var set = LicenseSet.CreateFrom(line, this.Source);
-            return set;
+            return LicenseSet.CreateFrom(line, this.Source);
         }
 
         public bool Add(
