@@ -30,7 +30,7 @@ namespace Brimerel.Exactive.Licensing
                             (c.Attributes & (TypeAttributes.Public | TypeAttributes.ClassSemanticsMask | TypeAttributes.Sealed | TypeAttributes.BeforeFieldInit))
                             == (TypeAttributes.Sealed | TypeAttributes.BeforeFieldInit))
                         {
-                            var lines = new List<LicenseSet>();
+                            var sets = new List<LicenseSet>();
                             // Both a string[] and a plain string property named "License" are
                             // looked for, so either shape works.
                             var propArray = c.GetProperty("License", BindingFlags.Static | BindingFlags.Public, null, typeof(string[]), new Type[] { }, null);
@@ -49,7 +49,7 @@ namespace Brimerel.Exactive.Licensing
                                         {
                                             var set = this.GetLicenseSet(line);
                                             if (null != set)
-                                                lines.Add(set);
+                                                sets.Add(set);
                                         }
                                     }
                                 }
@@ -57,15 +57,15 @@ namespace Brimerel.Exactive.Licensing
                             var propString = c.GetProperty("License", BindingFlags.Static | BindingFlags.Public, null, typeof(string), new Type[] { }, null);
                             if (null != propString)
                             {
-                                var array = propString.GetValue(null, null) as string;
-                                if (null != array)
+                                var text = propString.GetValue(null, null) as string;
+                                if (null != text)
                                 {
-                                    var elements = array.Split(new char[] { '\r', '\n' });
+                                    var elements = text.Split(new char[] { '\r', '\n' });
                                     foreach (var line in elements)
                                     {
                                         var set = this.GetLicenseSet(line);
                                         if (null != set)
-                                            lines.Add(set);
+                                            sets.Add(set);
                                     }
                                 }
                             }
@@ -74,7 +74,7 @@ namespace Brimerel.Exactive.Licensing
                             bool hasInvalids;
                             // Expired entries are still added; only invalid ones set
                             // LastReadError.
-                            this.Add(lines, out hasTimeouts, out hasInvalids);
+                            this.Add(sets, out hasTimeouts, out hasInvalids);
                             if (hasInvalids)
                                 LastReadError = "Assembly " + assembly.Location + " contains invalid licenses.";
                         }
